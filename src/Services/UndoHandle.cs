@@ -1,0 +1,7 @@
+namespace Agilent.CommandExpert.Common.Services
+{
+	/// <summary>
+	/// Receives the Momento array to be marked for undo.
+	/// </summary>
+	public delegate void UndoHandler(Momento[] data);
+}
