@@ -133,10 +133,9 @@ namespace Agilent.CommandExpert.Common
 					if ((lastChildElement == null) || (lastChildElement.Name != node.Name))
 					{
 						int tempIndex = nameOrderIndex;
-						// The search covers only names from the current index up to, but not
-						// including, child's own name. An existing element with child's name
-						// therefore ends the walk, and a new child lands before its namesakes.
-						for (; tempIndex < childNameOrderIndex; ++tempIndex)
+						// The search covers names from the current index up to child's own name,
+						// so a new child lands after its existing namesakes.
+						for (; tempIndex <= childNameOrderIndex; ++tempIndex)
 						{
 							if (node.Name == elementNameOrder[tempIndex])
 							{
@@ -145,7 +144,7 @@ namespace Agilent.CommandExpert.Common
 						}
 
 						// This element needs to come after child
-						if (tempIndex == childNameOrderIndex)
+						if (tempIndex > childNameOrderIndex)
 						{
 							break;
 						}
@@ -318,10 +317,8 @@ namespace Agilent.CommandExpert.Common
 		}
 
 		/// <summary>
-		/// Scans the whole comment text and returns at the first '#' or '@' it meets, skipping
-		/// other non-whitespace characters on the way. A header therefore needn't be the first
-		/// character: " x#y" counts as Design. ParseSpecialComment is stricter and needs the header
-		/// before anything else.
+		/// The first character that is not white space decides, as in ParseSpecialComment: '#'
+		/// is Design, '@' Runtime and anything else Normal.
 		/// </summary>
 		public static XmlHelper.CommentType GetCommentType(XmlComment comment)
 		{
@@ -341,6 +338,7 @@ namespace Agilent.CommandExpert.Common
 							return XmlHelper.CommentType.Runtime;
 						}
 					}
+					return XmlHelper.CommentType.Normal;
 				}
 			}
 			return XmlHelper.CommentType.Normal;
@@ -732,8 +730,8 @@ namespace Agilent.CommandExpert.Common
 							}
 							else
 							{
-								// An '=' inside a quoted key ends the parse with false.
-								state = ParseSpecialCommentState.Error;
+								// An '=' inside a quoted key is part of the key.
+								keyBuilder.Append(c);
 							}
 						}
 						else
@@ -889,6 +887,10 @@ namespace Agilent.CommandExpert.Common
 				else
 				{
 					builder.Append(c);
+					if (c == SpecialCommentQuote)
+					{
+						builder.Append(SpecialCommentQuote);
+					}
 				}
 			}
 			builder.Append(SpecialCommentQuote);

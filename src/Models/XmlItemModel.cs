@@ -477,9 +477,8 @@ namespace Agilent.CommandExpert.Common.Models
 		/// </summary>
 		private void ParseComments()
 		{
-			// Only the design map is checked, since all four maps are always created together
-			// here.
-			if (_designComments != null)
+			// Either map set to null makes the next read parse the XML again.
+			if (_designComments != null && _runtimeComments != null)
 				return;
 			_designComments = new Dictionary<string, string>();
 			_xmlDesignComments = new Dictionary<string, XmlComment>();

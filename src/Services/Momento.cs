@@ -1,0 +1,9 @@
+namespace Agilent.CommandExpert.Common.Services
+{
+	/// <summary>
+	/// One undo record, handed to UndoHandler.
+	/// </summary>
+	public class Momento
+	{
+	}
+}
