@@ -17,9 +17,9 @@ namespace Agilent.CommandExpert.Common.Tests
 	/// </summary>
 	public class TestDocument : IXmlDocument
 	{
-		public event EventHandler Closing;
-		public event EventHandler DataChanged;
-		public event EventHandler PreSave;
+		public event EventHandler Closing { add { } remove { } }
+		public event EventHandler DataChanged { add { } remove { } }
+		public event EventHandler PreSave { add { } remove { } }
 		public string Filepath { get; set; }
 		public bool IsDirty { get; set; }
 		public bool IsConverted { get { return false; } }

@@ -117,6 +117,18 @@ namespace Agilent.CommandExpert.Common.Tests
 		}
 
 		[Fact]
+		public void ExampleRunsKeepEachCommentInTheDeltaOnly()
+		{
+			string baseXml = "<Device name='scope'><Command name='id'/></Device>";
+			File.WriteAllText(_file, baseXml);
+			Assert.Equal(0, Example.Program.Main(new[] { _file, "owner", "alice" }));
+			Assert.Equal(0, Example.Program.Main(new[] { _file, "bench", "3" }));
+			Example.Item root = new Example.Item(new Example.CustomizedDocument(_file));
+			Assert.Equal(new Dictionary<string, string> { { "owner", "alice" }, { "bench", "3" } }, root.DesignComments);
+			Assert.Equal(baseXml, File.ReadAllText(_file));
+		}
+
+		[Fact]
 		public void ActionsWhoseTargetIsGoneAreSkippedWithAWarning()
 		{
 			XmlDocument document = Open("<R><Item name='a' v='1'/><Item name='b' v='1'/></R>");
