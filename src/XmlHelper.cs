@@ -92,7 +92,7 @@ namespace Agilent.CommandExpert.Common
 		}
 
 		/// <summary>
-		/// Walks the parent's children while they follow names that come before child's name in
+		/// Walks the parent's children while their names come no later than child's name in
 		/// elementNameOrder, then inserts child after the last node of that run. Example with order
 		/// {"A","B","C"}, child "B" and children A, A, C: both A's match index 0, and C isn't found
 		/// between the current index and B's. The walk stops there and B goes after the second A.

@@ -265,7 +265,7 @@ namespace Agilent.CommandExpert.Common.XDiff
 		/// </summary>
 		private static string GetKind(XmlNode node)
 		{
-			return (node.NodeType == XmlNodeType.Element) || node.Name.StartsWith("#") ? node.Name : "?" + node.Name;
+			return (node.NodeType == XmlNodeType.Element) || (node.Name[0] == '#') ? node.Name : "?" + node.Name;
 		}
 
 		private static string GetPath(XmlNode node, XDiffCustomization customization)
@@ -350,7 +350,7 @@ namespace Agilent.CommandExpert.Common.XDiff
 			string key = null;
 			string value = null;
 			int index = 0;
-			if (inner.StartsWith("@"))
+			if (inner[0] == '@')
 			{
 				int equal = inner.IndexOf('=');
 				key = inner.Substring(1, equal - 1);
