@@ -368,9 +368,10 @@ namespace Agilent.CommandExpert.Common
 			document.XmlResolver = null;
 			try
 			{
-				FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read);
-				document.Load(fs);
-				fs.Close();
+				using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+				{
+					document.Load(fs);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -381,11 +382,11 @@ namespace Agilent.CommandExpert.Common
 			if (customization != null)
 			{
 				String deltaPath;
-				// The delta path replaces everything from the last '.' in the path onward:
-				// "settings.xml" becomes "settings.delta", and "settings" with no dot becomes
-				// "settings.delta".
+				// The delta path replaces everything from the last '.' in the file name onward:
+				// "settings.xml" becomes "settings.delta", and "settings" with no dot in its name
+				// becomes "settings.delta".
 				int pos = filepath.LastIndexOf('.');
-				if (pos < 0)
+				if (pos <= filepath.LastIndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }))
 				{
 					deltaPath = filepath + ".delta";
 				}
@@ -398,9 +399,11 @@ namespace Agilent.CommandExpert.Common
 				{
 					if (File.Exists(deltaPath))
 					{
-						FileStream fs = new FileStream(deltaPath, FileMode.Open, FileAccess.Read);
-						List<XDiffAction> actions = XDiff.XDiff.ReadActions(fs);
-						fs.Close();
+						List<XDiffAction> actions;
+						using (FileStream fs = new FileStream(deltaPath, FileMode.Open, FileAccess.Read))
+						{
+							actions = XDiff.XDiff.ReadActions(fs);
+						}
 
 						// Apply's result replaces the empty list created at the start.
 						warnings = XDiff.XDiff.Apply(document, actions, customization);
@@ -433,16 +436,17 @@ namespace Agilent.CommandExpert.Common
 
 				// OpenOrCreate doesn't truncate, so after writing, the stream is cut at its
 				// current position to drop leftover bytes from a longer older file.
-				FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.Write);
-				// The writer is disposed before SetLength so its buffered output is flushed into
-				// the stream first. XmlWriter.Create leaves the stream open by default, so it can
-				// still be truncated afterwards.
-				using (XmlWriter writer = XmlWriter.Create(fs, DefaultWriterSettings))
+				using (FileStream fs = new FileStream(filepath, FileMode.OpenOrCreate, FileAccess.Write))
 				{
-					document.WriteTo(writer);
+					// The writer is disposed before SetLength so its buffered output is flushed into
+					// the stream first. XmlWriter.Create leaves the stream open by default, so it can
+					// still be truncated afterwards.
+					using (XmlWriter writer = XmlWriter.Create(fs, DefaultWriterSettings))
+					{
+						document.WriteTo(writer);
+					}
+					fs.SetLength(fs.Position);
 				}
-				fs.SetLength(fs.Position);
-				fs.Close();
 			}
 			catch (Exception ex)
 			{
@@ -472,16 +476,17 @@ namespace Agilent.CommandExpert.Common
 			// side of the diff.
 			if (File.Exists(filepath))
 			{
-				FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read);
-				delta.Load(fs);
-				fs.Close();
+				using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
+				{
+					delta.Load(fs);
+				}
 			}
 
 			String deltaPath;
 			// Uses the same ".delta" naming as OpenXmlDocument; both must match, or saved changes
 			// won't be found on load.
 			int pos = filepath.LastIndexOf('.');
-			if (pos < 0)
+			if (pos <= filepath.LastIndexOfAny(new char[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }))
 			{
 				deltaPath = filepath + ".delta";
 			}
@@ -793,6 +798,11 @@ namespace Agilent.CommandExpert.Common
 										// With escape false, the value is returned as written.
 										if (valueBuilder[iValue] == '#')
 										{
+											// A '#' without its two letters is no escape.
+											if ((iValue + 2) >= valueBuilder.Length)
+											{
+												return false;
+											}
 											keyBuilder.Append((char)((valueBuilder[iValue + 1] - 'a') * 16 + (valueBuilder[iValue + 2] - 'a')));
 											iValue += 2;
 										}
@@ -822,6 +832,12 @@ namespace Agilent.CommandExpert.Common
 				{
 					return false;
 				}
+			}
+
+			// Text that ends before the closing value quote is no special comment.
+			if (state != ParseSpecialCommentState.Done)
+			{
+				return false;
 			}
 
 			// When Done is set, the loop's increment has already moved i past the closing quote,

@@ -38,6 +38,10 @@ namespace Agilent.CommandExpert.Common.Tests
 			pairs.CopyTo(copy, 1);
 			Assert.Equal(new[] { null, "c", "a", "d" }, copy.Select(p => p.Key));
 			Assert.Equal(2, map.IndexOf("d"));
+
+			ICollection<KeyValuePair<string, string>> nulls = new Ordered.OrderedDictionary<string, string> { { "n", null } };
+			Assert.True(nulls.Contains(new KeyValuePair<string, string>("n", null)));
+			Assert.False(nulls.Contains(new KeyValuePair<string, string>("n", "v")));
 		}
 
 		[Fact]

@@ -86,6 +86,7 @@ namespace Agilent.CommandExpert.Common.Tests
 			Assert.False(XmlHelper.ParseRuntimeComment("@\"k\"=\"v\" x", out key, out value));
 			Assert.False(XmlHelper.ParseRuntimeComment("@\"k\" x=\"v\"", out key, out value));
 			Assert.False(XmlHelper.ParseRuntimeComment("@k=v", out key, out value));
+			Assert.False(XmlHelper.ParseRuntimeComment("@\"k\"", out key, out value));
 		}
 
 		[Fact]

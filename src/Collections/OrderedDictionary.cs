@@ -40,7 +40,7 @@ namespace Agilent.CommandExpert.Common.Collections
             {
                 if (this.Number == other.Number)
                 {
-                    return this.Value.Equals(other.Value);
+                    return EqualityComparer<T>.Default.Equals(this.Value, other.Value);
                 }
                 return false;
             }

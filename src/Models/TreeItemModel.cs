@@ -311,9 +311,7 @@ namespace Agilent.CommandExpert.Common.Models
 
 		protected void FireChildAdded(TreeItemModel model)
 		{
-			// Only the instance switch is checked here; EventsEnabledGlobal does not stop child
-			// list events.
-			if (!EventsEnabled) return;
+			if (!EventsEnabled || !EventsEnabledGlobal) return;
 			if (ChildItemsChanged != null)
 				ChildItemsChanged(this, new CollectionChangeEventArgs(CollectionChangeAction.Add, model));
 			if (ChildItemsChangedGlobal != null)
@@ -321,7 +319,7 @@ namespace Agilent.CommandExpert.Common.Models
 		}
 		protected void FireChildRemoved(TreeItemModel model)
 		{
-			if (!EventsEnabled) return;
+			if (!EventsEnabled || !EventsEnabledGlobal) return;
 			if (ChildItemsChanged != null)
 				ChildItemsChanged(this, new CollectionChangeEventArgs(CollectionChangeAction.Remove, model));
 			if (ChildItemsChangedGlobal != null)
@@ -329,7 +327,7 @@ namespace Agilent.CommandExpert.Common.Models
 		}
 		protected void FireChildrenRefresh()
 		{
-			if (!EventsEnabled) return;
+			if (!EventsEnabled || !EventsEnabledGlobal) return;
 			if (ChildItemsChanged != null)
 				ChildItemsChanged(this, new CollectionChangeEventArgs(CollectionChangeAction.Refresh, null));
 			if (ChildItemsChangedGlobal != null)

@@ -13,7 +13,7 @@ namespace Agilent.CommandExpert.Common.Services
 
 		/// <summary>
 		/// Wraps each term in a span of class "hl", which CSS styles, then strips the span again
-		/// wherever it landed inside a tag.
+		/// wherever it landed inside a tag or a character entity.
 		/// </summary>
 		public static string ShowSearchResults(string html, List<string> searchTerms)
 		{
@@ -51,6 +51,13 @@ namespace Agilent.CommandExpert.Common.Services
 						RegexOptions.Singleline | RegexOptions.IgnoreCase
 						);
 					html = regex2.Replace(html, @"$1$2$3");
+
+					// Likewise inside a character entity; like "&amp;"
+					Regex regex3 = new Regex(
+						@"(&#?[a-zA-Z0-9]*)<span class=""hl"">(" + escapedTerm + @")</span>([a-zA-Z0-9]*;)", 
+						RegexOptions.Singleline | RegexOptions.IgnoreCase
+						);
+					html = regex3.Replace(html, @"$1$2$3");
 				}
 				while(html.Length != saveLength);
 			}
