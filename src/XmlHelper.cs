@@ -65,8 +65,7 @@ namespace Agilent.CommandExpert.Common
 		}
 
 		/// <summary>
-		/// Leading marker of design-time special comments. EscapeChar has the same value, and the
-		/// parser's unescaping looks for a literal '#' rather than either constant.
+		/// Leading marker of design-time special comments. EscapeChar has the same value.
 		/// </summary>
 		private const char DesignHeader = '#';
 		private const char RuntimeHeader = '@';
@@ -469,16 +468,15 @@ namespace Agilent.CommandExpert.Common
 			}
 
 			// Calculate delta file content
-			XmlDocument delta = new XmlDocument();
-			delta.XmlResolver = null;
+			XmlDocument baseDocument = new XmlDocument();
+			baseDocument.XmlResolver = null;
 
-			// Despite its name, delta holds the base file's content and serves as the "before"
-			// side of the diff.
+			// The base file's content is the "before" side of the diff.
 			if (File.Exists(filepath))
 			{
 				using (FileStream fs = new FileStream(filepath, FileMode.Open, FileAccess.Read))
 				{
-					delta.Load(fs);
+					baseDocument.Load(fs);
 				}
 			}
 
@@ -495,7 +493,7 @@ namespace Agilent.CommandExpert.Common
 				deltaPath = filepath.Substring(0, pos) + ".delta";
 			}
 
-			List<XDiffAction> actions = XDiff.XDiff.Diff(delta, document, customization);
+			List<XDiffAction> actions = XDiff.XDiff.Diff(baseDocument, document, customization);
 
 			try
 			{
@@ -796,7 +794,7 @@ namespace Agilent.CommandExpert.Common
 										// as a letter pair, reversing WriteSpecialComment's
 										// escaping: "#bl" gives ('b'-'a')*16 + ('l'-'a') = 27.
 										// With escape false, the value is returned as written.
-										if (valueBuilder[iValue] == '#')
+										if (valueBuilder[iValue] == EscapeChar)
 										{
 											// A '#' without its two letters is no escape.
 											if ((iValue + 2) >= valueBuilder.Length)
