@@ -289,15 +289,14 @@ namespace Agilent.CommandExpert.Common.Models
 		/// <returns>A clone of this item and all of its children.</returns>
 		public object Clone()
 		{
-			XmlNode iChildNode = DataNode.Clone();
-			Type theType = GetType();
+			XmlNode clonedNode = DataNode.Clone();
 			// The subclass must have a public constructor taking a node and a parent. The clone
 			// shares the parent but is not added to its children.
-			XmlItemModel iNewModel = (XmlItemModel)Activator.CreateInstance(theType, new object[2]{iChildNode,this.Parent});
+			XmlItemModel newModel = (XmlItemModel)Activator.CreateInstance(GetType(), new object[2]{clonedNode,this.Parent});
 			// Parsing at once gives the clone a child tree built from the copied node and turns
 			// its events on.
-			iNewModel.ParseData();
-			return iNewModel;
+			newModel.ParseData();
+			return newModel;
 		}
 
 		#endregion
@@ -347,9 +346,8 @@ namespace Agilent.CommandExpert.Common.Models
 		{
 			// Make sure the parent is parsed
 			ParseData();
-			Type t = typeof(T);
 			// T must have a public constructor taking a node and a parent.
-			T newChild = (T)Activator.CreateInstance(t, new object[2] { node, this });
+			T newChild = (T)Activator.CreateInstance(typeof(T), new object[2] { node, this });
 			// The child is parsed before it is added, so its own events are on and its XML is
 			// ready when it joins the tree.
 			newChild.ParseData();
