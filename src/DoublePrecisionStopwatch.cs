@@ -8,7 +8,7 @@ namespace Agilent.CommandExpert.Common
         {
             // Dividing ticks by Frequency gives seconds; for example, 2,500 ticks at a frequency
             // of 1,000,000 gives 2.5 ms.
-            get { return 1000.0 * ((double)ElapsedTicks / (double)Frequency); }
+            get { return 1000.0 * ((double)ElapsedTicks / Frequency); }
         }
     }
 }
