@@ -46,18 +46,18 @@ namespace Agilent.CommandExpert.Common.Services
 					// Each pass unwraps at most one match per tag, so the loop repeats until the
 					// length stops changing.
 					saveLength = html.Length;
-					Regex regex2 = new Regex(
+					Regex tagRegex = new Regex(
 						@"(<[^>]*?)<span class=""hl"">(" + escapedTerm + @")</span>(.*?>)", 
 						RegexOptions.Singleline | RegexOptions.IgnoreCase
 						);
-					html = regex2.Replace(html, @"$1$2$3");
+					html = tagRegex.Replace(html, @"$1$2$3");
 
 					// Likewise inside a character entity; like "&amp;"
-					Regex regex3 = new Regex(
+					Regex entityRegex = new Regex(
 						@"(&#?[a-zA-Z0-9]*)<span class=""hl"">(" + escapedTerm + @")</span>([a-zA-Z0-9]*;)", 
 						RegexOptions.Singleline | RegexOptions.IgnoreCase
 						);
-					html = regex3.Replace(html, @"$1$2$3");
+					html = entityRegex.Replace(html, @"$1$2$3");
 				}
 				while(html.Length != saveLength);
 			}
